@@ -22,7 +22,7 @@ namespace TreeWeakSpots
     /// </summary>
     public enum CritSoundOption
     {
-        Auto,
+        All,
         File,
         Game,
         Mod,
