@@ -35,7 +35,7 @@ public abstract class SceneTest : IDisposable
     protected void Set<T>(ConfigEntry<T> entry, T value)
     {
         T old = entry.Value;
-        _restore.Add(() => entry.Value = old);
+        _restore.Insert(0, () => entry.Value = old);
         entry.Value = value;
     }
 
