@@ -17,7 +17,9 @@ float taken = Host.Swing(player, log, bands[0]);
 Console.WriteLine("Swing on the band at x = " + bands[0].x.ToString("0.00") + ": chop 10, log took " + taken.ToString("0.0")
     + (taken > 10f ? " (crit)" : " (no crit)"));
 
-Host.Frames(0.1f);
+// The struck band comes back elsewhere half a second later.
+Host.Frames(0.6f);
+Console.WriteLine("Bands now (x, m): " + string.Join(", ", Host.Bands().Select(b => b.x.ToString("0.00"))));
 Vector3 away = Host.Away(log);
 taken = Host.Swing(player, log, away);
 Console.WriteLine("Swing away from the bands at x = " + away.x.ToString("0.00") + ": chop 10, log took " + taken.ToString("0.0")

@@ -39,8 +39,8 @@ public abstract class SceneTest : IDisposable
         entry.Value = value;
     }
 
-    // A log 2 m ahead of the eye, aimed at through the hover object, and a second for the bands
-    // to show.
+    // A log 2 m ahead of the eye, aimed at through the hover object, then one second of frames
+    // for the bands to show.
     protected static TreeLog AimAtLog(Player player)
     {
         TreeLog log = Host.MakeLog(new Vector3(0f, 1.6f, 2f));
