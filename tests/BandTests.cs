@@ -52,8 +52,9 @@ public class BandTests : SceneTest
         AimAtLog(Host.MakePlayer(Host.Axe()));
         Vector3[] first = Host.Bands();
 
-        // Each band lives 1.7 to 2.3 s and comes back 0.4 s after it fades.
-        Host.Frames(3f);
+        // Placed 0.3 s apart, each band lives 1.7 to 2.3 s and comes back 0.4 s after it fades:
+        // by 3.6 s from the first placement each has moved once, and none has faded again.
+        Host.Frames(2.6f);
         Vector3[] now = Host.Bands();
         Assert.Equal(first.Length, now.Length);
         Assert.Empty(now.Intersect(first));
