@@ -107,8 +107,9 @@ namespace TreeWeakSpots
             // A missing mesh or failed pick is retried half a second later instead of every frame.
             if (_mgr.MeshTransform == null) { _retryAt = Time.time + 0.5f; return; }
             if (!_mgr.PickPosition(this, out float t)) { _retryAt = Time.time + 0.5f; return; }
-            // Built lazily on first placement, once the mesh transform exists.
-            if (_root == null) Build();
+            // Built lazily on first placement, once the mesh transform exists. A root destroyed
+            // from outside leaves its meshes and materials, which are released before the rebuild.
+            if (_root == null) { Destroy(); Build(); }
             _t = t;
             _root.transform.localPosition = _mgr.LocalPointAt(t);
             _color = _mgr.CurrentColor();
