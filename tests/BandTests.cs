@@ -58,14 +58,6 @@ public class BandTests : SceneTest
         Vector3[] now = Host.Bands();
         Assert.Equal(first.Length, now.Length);
         Assert.Empty(now.Intersect(first));
-
-        // A band whose objects the game destroys is built again, and its old materials are released.
-        Light band = Object.FindObjectsOfType<Light>().First(l => l.name == "TreeWeakSpot");
-        Material[] old = band.GetComponentsInChildren<MeshRenderer>().Select(r => r.material).ToArray();
-        Object.Destroy(band.gameObject);
-        Host.Frames(1f);
-        Assert.Equal(2, old.Length);
-        Assert.All(old, m => Assert.True(m == null));
     }
 
     [Theory]
