@@ -55,7 +55,7 @@ namespace TreeWeakSpots
             float radiusLocal = _mgr.RadiusLocal * 1.04f;
             // Divides by the axis scale so the band width stays in world units under a scaled
             // mesh; the clamp keeps a zero scale from dividing by zero.
-            float halfWidthLocal = Plugin.BandWidth.Value / Mathf.Max(axisScale, 0.001f);
+            float widthLocal = Plugin.BandWidth.Value / Mathf.Max(axisScale, 0.001f);
 
             _root = new GameObject("TreeWeakSpot");
             _root.transform.SetParent(mt, false);
@@ -63,10 +63,10 @@ namespace TreeWeakSpots
             // band plane is perpendicular to it.
             _root.transform.localRotation = Quaternion.FromToRotation(Vector3.forward, _mgr.AxisLocal);
 
-            _coreMesh = WeakSpotManager.MakeBandMesh(radiusLocal, halfWidthLocal);
+            _coreMesh = WeakSpotManager.MakeBandMesh(radiusLocal, widthLocal);
             // The halo sits slightly outside the core and is 2.6 times as wide, so it frames the
             // core on both sides.
-            _haloMesh = WeakSpotManager.MakeBandMesh(radiusLocal * 1.06f, halfWidthLocal * 2.6f);
+            _haloMesh = WeakSpotManager.MakeBandMesh(radiusLocal * 1.06f, widthLocal * 2.6f);
 
             // Queue 3101 draws the core after the halo at 3100, keeping the core on top.
             _coreMat = AddBand("Core", _coreMesh, 3101);
@@ -141,8 +141,8 @@ namespace TreeWeakSpots
             float alpha = fadeIn * fadeOut;
             // Pulses between 0.6 and 1.0, about once a second.
             float osc = 0.8f + 0.2f * Mathf.Sin(age * 6f);
-            float boltScaleZ = Mathf.Lerp(0.3f, 1f, alpha);
-            _root.transform.localScale = new Vector3(1f, 1f, boltScaleZ);
+            float widthScale = Mathf.Lerp(0.3f, 1f, alpha);
+            _root.transform.localScale = new Vector3(1f, 1f, widthScale);
 
             Color c = _color;
             if (_coreMat != null)
