@@ -187,7 +187,7 @@ namespace TreeWeakSpots
         {
             _start = Time.time;
             _color = color;
-            var go = mgr.MakeQuad("Flash", transform, Duration);
+            var go = mgr.MakeQuad("Flash", transform, 0.4f);
             _quad = go.transform;
             _mat = go.GetComponent<MeshRenderer>().material;
 
@@ -211,11 +211,11 @@ namespace TreeWeakSpots
             }
             float s = 1f - t;
             // Grows from 0.4 to 1.6 over the burst.
-            _quad.localScale = Vector3.one * Mathf.Lerp(Duration, 1.6f, t);
+            _quad.localScale = Vector3.one * Mathf.Lerp(0.4f, 1.6f, t);
             _mat.color = new Color(
-                Mathf.Lerp(_color.r, 1f, Duration),
-                Mathf.Lerp(_color.g, 1f, Duration),
-                Mathf.Lerp(_color.b, 1f, Duration),
+                Mathf.Lerp(_color.r, 1f, 0.4f),
+                Mathf.Lerp(_color.g, 1f, 0.4f),
+                Mathf.Lerp(_color.b, 1f, 0.4f),
                 s
             );
             _light.intensity = 5f * s;
