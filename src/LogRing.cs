@@ -50,7 +50,6 @@ namespace TreeWeakSpots
 
         private void Build()
         {
-            var mt = _mgr.MeshTransform;
             float axisScale = _mgr.AxisScale();
             float radiusLocal = _mgr.RadiusLocal * 1.04f;
             // Divides by the axis scale so the band width stays in world units under a scaled
@@ -58,7 +57,7 @@ namespace TreeWeakSpots
             float widthLocal = Plugin.BandWidth.Value / Mathf.Max(axisScale, 0.001f);
 
             _root = new GameObject("TreeWeakSpot");
-            _root.transform.SetParent(mt, false);
+            _root.transform.SetParent(_mgr.MeshTransform, false);
             // Orient the local +z axis along the trunk's vertical so the local
             // band plane is perpendicular to it.
             _root.transform.localRotation = Quaternion.FromToRotation(Vector3.forward, _mgr.AxisLocal);

@@ -263,7 +263,7 @@ namespace TreeWeakSpots
                     + " (x" + Plugin.CritMultiplier.Value.ToString("0.##") + ")");
         }
 
-        private static System.Reflection.FieldInfo _leftItemField;
+        private static FieldInfo _leftItemField;
         private static float _lastHitTime = -100f;
         private static Vector3 _lastHitPos;
         private static float _lastCritTime = -100f;
@@ -300,8 +300,7 @@ namespace TreeWeakSpots
                 MeshRenderer r = f.GetComponent<MeshRenderer>();
                 if (r == null || !r.enabled) continue;
 
-                Vector3 lossy = f.transform.lossyScale;
-                Vector3 size = Vector3.Scale(f.sharedMesh.bounds.size, lossy);
+                Vector3 size = Vector3.Scale(f.sharedMesh.bounds.size, f.transform.lossyScale);
                 // Abs because a negative lossyScale mirrors the mesh and would give a negative
                 // volume.
                 float vol = Mathf.Abs(size.x * size.y * size.z);
@@ -316,8 +315,7 @@ namespace TreeWeakSpots
 
             Bounds b = best.sharedMesh.bounds;
             Vector3 localSize = b.size;
-            Vector3 sc = best.transform.lossyScale;
-            Vector3 worldSize = Vector3.Scale(localSize, sc);
+            Vector3 worldSize = Vector3.Scale(localSize, best.transform.lossyScale);
 
             // The largest axis in world space is the log's axis.
             int axis = 0;
